@@ -17,6 +17,7 @@ using iTextSharp.text.xml.xmp;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.Math;
 using System.Globalization;
+using System.util;
 
 namespace lorriRia.SigningEngine.PdfSigner {
     public class PdfSign {
@@ -124,7 +125,8 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
     try {
                 
         string alias = null;
-        Pkcs12Store pk12 = new Pkcs12Store(new MemoryStream(certData), password.ToCharArray());
+        Pkcs12Store pk12 = new Pkcs12StoreBuilder().Build();
+        pk12.Load(new MemoryStream(certData), password.ToCharArray());
         System.Collections.IEnumerator aliases = pk12.Aliases.GetEnumerator();
 
         while (aliases.MoveNext()) {
@@ -150,7 +152,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 
         // Get current metadata from the original pdf. Get any updated metadata and add it.
         // Ensure the changes are written to the XML values.
-        Dictionary<string, string> metaData = GetMetaData(reader);
+        NullValueDictionary<string, string> metaData = GetMetaData(reader);
 
         // Create pdf document
         document = new MemoryStream();
@@ -178,7 +180,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 	    signatureAppearance.Acro6Layers = true;
 
         if (m_signatureField.CreateField) {
-            Rectangle rect = new Rectangle(m_signatureField.StartingX, m_signatureField.StartingY, m_signatureField.Width, m_signatureField.Height);
+            Rectangle rect = new Rectangle(m_signatureField.StartingX, m_signatureField.StartingY, m_signatureField.StartingX + m_signatureField.Width, m_signatureField.StartingY + m_signatureField.Height);
             signatureAppearance.SetVisibleSignature(rect, m_signatureField.PageNo, m_signatureField.FieldName);
         } else {
             if (m_signatureField.FieldName == string.Empty) throw new Exception("The name of the signature field was not provided.");
@@ -188,14 +190,16 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
         if (m_signatureField.SignatureImage != null) {
             if (m_signatureField.SignatureAction == SignatureActions.Initials) m_signatureField.SignatureImageOption = SignatureImageOptions.ImageOnly;
 
-            iTextSharp.text.Image image = iTextSharp.text.Image.GetInstance(m_signatureField.SignatureImage, color);
+            MemoryStream imageStream = new MemoryStream();
+            m_signatureField.SignatureImage.Save(imageStream, System.Drawing.Imaging.ImageFormat.Png);
+            iTextSharp.text.Image image = iTextSharp.text.Image.GetInstance(imageStream.ToArray());
                     
             if (m_signatureField.SignatureImageOption == SignatureImageOptions.ImageOnly) {
-                signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
-                signatureAppearance.SignatureGraphic = image;
+                signatureAppearance.Layer2Text = string.Empty;
+                signatureAppearance.Image = image;
                 signatureAppearance.ImageScale = -1;
             } else {
-                signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+                signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                 signatureAppearance.RunDirection = PdfWriter.RUN_DIRECTION_LTR;
                 if (m_customText != null && m_customText != string.Empty && m_customText.Trim() != "") {
                     signatureAppearance.Layer2Text = m_customText;
@@ -211,12 +215,12 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 if (m_signatureField.SignatureImageOption == SignatureImageOptions.ImageBehindDetails) {
                     signatureAppearance.Image = image;
                 } else if (m_signatureField.SignatureImageOption == SignatureImageOptions.ImageBesideDetails) {
-                    signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
+                    signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                     signatureAppearance.SignatureGraphic = image;
                 }
             }
         } else {
-            signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+            signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
             signatureAppearance.RunDirection = PdfWriter.RUN_DIRECTION_LTR;
             if (m_customText != null && m_customText != string.Empty && m_customText.Trim() != "") {
                 signatureAppearance.Layer2Text = m_customText;
@@ -244,21 +248,21 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             commonName = m_signature.Name;
         }
                 
-		PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+		PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
         m_signature.Filter = "Adobe.PPKLite";
         m_signature.SubFilter = "adbe.pkcs7.detached";
 
-        dic.Put(PdfName.FT, PdfName.SIG);
+        dic.Put(PdfName.Ft, PdfName.Sig);
         m_signature.Type = "Sig";
 
-        dic.Put(PdfName.NAME, new PdfString(commonName));
+        dic.Put(PdfName.Name, new PdfString(commonName));
         m_signature.Name = commonName;
 
         dic.Put(PdfName.M, new PdfDate(m_signedDateTime));
         m_signature.M = m_signedDateTime;
 
-        dic.Put(PdfName.LOCATION, new PdfString(m_signature.Location));
-        dic.Put(PdfName.REASON, new PdfString(m_signature.Reason));
+        dic.Put(PdfName.Location, new PdfString(m_signature.Location));
+        dic.Put(PdfName.Reason, new PdfString(m_signature.Reason));
 
         // Add the captured signature data from the Topaz device.
         if (!string.IsNullOrEmpty(signData)) {
@@ -315,20 +319,21 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 
             dic.Put(new PdfName("Prop_Build"), propBuildDictionary);
             dic.Put(new PdfName("Mismo.Auth"), mismoAuthDictionary);
-            dic.Put(PdfName.SV, svDictionary);
+            dic.Put(PdfName.Sv, svDictionary);
         }
 
         signatureAppearance.CryptoDictionary = dic;
                 
         int contentEstimated = certData.Length;
                 
-        Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
-        exc[PdfName.CONTENTS] = contentEstimated * 2 + 2;
+        NullValueDictionary<PdfName, int> exc = new NullValueDictionary<PdfName, int>();
+        exc[PdfName.Contents] = contentEstimated * 2 + 2;
+        signatureAppearance.SetCrypto(null, chain, null, PdfSignatureAppearance.SelfSigned);
         signatureAppearance.PreClose(exc);
                 
         PdfDictionary dicSig = new PdfDictionary();
 
-        Stream s = signatureAppearance.GetRangeStream();
+        Stream s = signatureAppearance.RangeStream;
         MemoryStream ss = new MemoryStream();
         int read = 0;
         byte[] buff = new byte[8192];
@@ -368,7 +373,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
         for (int k = 0; k < paddedSig.Length; ++k) {
             cSig = cSig + paddedSig[k].ToString("X2");
         }
-        dicSig.Put(PdfName.CONTENTS, new PdfString(paddedSig).SetHexWriting(true));
+        dicSig.Put(PdfName.Contents, new PdfString(paddedSig).SetHexWriting(true));
 
         m_signature.Contents = cSig;       
         signatureAppearance.Close(dicSig);
@@ -395,8 +400,8 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 reader = new PdfReader(pdfDoc);
                 AcroFields acroFields = reader.AcroFields;
                 PdfDictionary dic = acroFields.GetSignatureDictionary(signatureFieldName);
-                PdfArray arr = (PdfArray)dic.Get(PdfName.BYTERANGE);
-                List<PdfObject> byteRange = arr.ArrayList;
+                PdfArray arr = (PdfArray)dic.Get(PdfName.Byterange);
+                IList<PdfObject> byteRange = arr.ArrayList;
                 string value = string.Empty;
                 for (int i = 0; i < byteRange.Count; i++) {
                     value = value + byteRange[i].ToString() + " ";
@@ -409,7 +414,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             }
         }
 
-        protected string GetByteRangeAsString(List<PdfObject> byteRange) {
+        protected string GetByteRangeAsString(IList<PdfObject> byteRange) {
             string value = string.Empty;
             for (int i = 0; i < byteRange.Count; i++) {
                 value = value + byteRange[i].ToString() + " ";
@@ -417,7 +422,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             return value;
         }
 
-        protected List<PdfObject> GetByteRangeAsArray(byte[] pdfDoc, string signatureFieldName) {
+        protected IList<PdfObject> GetByteRangeAsArray(byte[] pdfDoc, string signatureFieldName) {
             PdfReader reader = null;
             try {
                 reader = new PdfReader(pdfDoc);
@@ -426,7 +431,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 if(!acroFields.ContainsKey(signatureFieldName)) throw new Exception("The signature field name was not found in the document.");
 
                 PdfDictionary dic = fields.GetSignatureDictionary(signatureFieldName);
-                PdfArray arr = (PdfArray)dic.Get(PdfName.BYTERANGE);
+                PdfArray arr = (PdfArray)dic.Get(PdfName.Byterange);
                 return arr.ArrayList;
             }catch(Exception ex) {
                 m_errorMessage = ex.Message.ToString();
@@ -474,7 +479,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 m_propBuildData.V = vNumber;
 
                 PdfDictionary propBuildHolder = new PdfDictionary();
-                propBuildHolder.Put(PdfName.FILTER, propBuildDictionary);
+                propBuildHolder.Put(PdfName.Filter, propBuildDictionary);
 
                 return propBuildHolder;
             }catch(Exception ex) {
@@ -609,24 +614,24 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
         protected void GetDictionaryValues(iTextSharp.text.pdf.PdfDictionary dic, DateTime signedDate) {
             string name = string.Empty;
             // Get the filter and subfilter.
-            PdfName filter = (PdfName)dic.Get(PdfName.FILTER);
+            PdfName filter = (PdfName)dic.Get(PdfName.Filter);
             m_signature.Filter = RemoveSlash(filter.ToString());
 
-            PdfName subfilter = (PdfName)dic.Get(PdfName.SUBFILTER);
+            PdfName subfilter = (PdfName)dic.Get(PdfName.Subfilter);
             m_signature.SubFilter = RemoveSlash(subfilter.ToString());
 
-            PdfName type = (PdfName)dic.Get(PdfName.FT);
+            PdfName type = (PdfName)dic.Get(PdfName.Ft);
             m_signature.Type = RemoveSlash(type.ToString());
 
-            PdfString nameValue = (PdfString)dic.Get(PdfName.NAME);
+            PdfString nameValue = (PdfString)dic.Get(PdfName.Name);
             m_signature.Name = RemoveSlash(nameValue.ToString());
 
             m_signature.M = signedDate;
 
-            PdfString location = (PdfString)dic.Get(PdfName.LOCATION);
+            PdfString location = (PdfString)dic.Get(PdfName.Location);
             m_signature.Location = RemoveSlash(location.ToString());
 
-            PdfString reason = (PdfString)dic.Get(PdfName.REASON);
+            PdfString reason = (PdfString)dic.Get(PdfName.Reason);
             m_signature.Reason = RemoveSlash(reason.ToString());
 
             PdfName mismoSignatureType = (PdfName)dic.Get(new PdfName("MISMO.SignatureType"));
@@ -732,7 +737,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 
             PdfDictionary propBuildDictionary = (PdfDictionary)dic.Get(new PdfName("Prop_Build"));
             if (propBuildDictionary != null) {
-                PdfDictionary histories = (PdfDictionary)propBuildDictionary.Get(PdfName.FILTER);
+                PdfDictionary histories = (PdfDictionary)propBuildDictionary.Get(PdfName.Filter);
 
                 PdfName pdfName = (PdfName)histories.Get(new PdfName("Name"));
                 m_propBuildData.Name = RemoveSlash(pdfName.ToString());
@@ -750,7 +755,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 m_propBuildData.V = vNumber.IntValue;
             }
 
-            PdfDictionary svDictionary = (PdfDictionary)dic.Get(PdfName.SV);
+            PdfDictionary svDictionary = (PdfDictionary)dic.Get(PdfName.Sv);
             if (svDictionary != null) {
                 PdfString typeString = (PdfString)svDictionary.Get(PdfName.TYPE);
                 m_sv.Type = RemoveSlash(typeString.ToString());
@@ -759,7 +764,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 m_sv.MismoNames = RemoveSlash(mismoNames.ToString());
             }
 
-            PdfString cryptoContent = (PdfString)dic.Get(PdfName.CONTENTS);
+            PdfString cryptoContent = (PdfString)dic.Get(PdfName.Contents);
             byte[] bt = cryptoContent.GetBytes();
             string cSig = string.Empty;
             for (int k = 0; k < bt.Length; ++k) {
@@ -767,8 +772,8 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             }
             m_signature.Contents = cSig.ToLower();
             
-            PdfArray byteRangePDFArray = (PdfArray)dic.Get(PdfName.BYTERANGE);
-            List<PdfObject> byteRange = byteRangePDFArray.ArrayList;
+            PdfArray byteRangePDFArray = (PdfArray)dic.Get(PdfName.Byterange);
+            IList<PdfObject> byteRange = byteRangePDFArray.ArrayList;
             m_signature.ByteRange = GetByteRangeAsString(byteRange);
             m_signature.PKCS7SHA1 = bt;
         }
@@ -788,10 +793,10 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             }
         }
 
-        protected Dictionary<string, string> GetMetaData(PdfReader reader) {
+        protected NullValueDictionary<string, string> GetMetaData(PdfReader reader) {
             try {
-                Dictionary<string, string> metaData = new Dictionary<string, string>();
-                metaData = reader.Info;
+                NullValueDictionary<string, string> metaData = new NullValueDictionary<string, string>();
+                metaData = (NullValueDictionary<string, string>)reader.Info;
                 string value = null;
 
                 if (!string.IsNullOrEmpty(m_metaData.Author)) {
@@ -848,17 +853,16 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             }
         }
 
-        protected byte[] GetXmpMetaData(Dictionary<string, string> metaData) {
+        protected byte[] GetXmpMetaData(NullValueDictionary<string, string> metaData) {
             MemoryStream xmpStream = null;
             XmpWriter xmpWriter = null;
 
             try {
                 xmpStream = new MemoryStream();
                 xmpWriter = new XmpWriter(xmpStream, metaData);
-                byte[] bytes = new byte[xmpStream.Length];
-                xmpStream.Position = 0;
-                xmpStream.Read(bytes, 0, bytes.Length);
-                return bytes;
+                xmpWriter.Close();
+                xmpWriter = null;
+                return xmpStream.ToArray();
             }catch(Exception ex) {
                 m_errorMessage = ex.Message;
                 return null;
@@ -895,7 +899,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
                 string filePath = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
                 // Remove ext - e.g. .dll or .exe
                 asmName = System.IO.Path.GetFileNameWithoutExtension(filePath);
-                filePath = filePath.Substring(8);
+                filePath = new Uri(filePath).LocalPath;
                 FileInfo fi = new FileInfo(filePath);
                 lastWriteDateTime = fi.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
                 string fileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(filePath).FileVersion;

@@ -84,7 +84,7 @@ namespace lorriRia.SigningEngine.PdfSigner {
 
                 iTextSharp.text.pdf.PdfDictionary dictonary = acroFields.GetSignatureDictionary(signatureFieldName);
 
-                iTextSharp.text.pdf.security.PdfPKCS7 pkcs7 = acroFields.VerifySignature(signatureFieldName);
+                iTextSharp.text.pdf.PdfPkcs7 pkcs7 = acroFields.VerifySignature(signatureFieldName);
 
                 // Re-wraps the signer certificate as an X509Certificate2 so the .NET certificate
                 // properties can be read.
@@ -192,7 +192,7 @@ namespace lorriRia.SigningEngine.PdfSigner {
 
                 iTextSharp.text.pdf.PdfDictionary dictonary = acroFields.GetSignatureDictionary(signatureFieldName);
 
-                iTextSharp.text.pdf.PdfString signerString = (iTextSharp.text.pdf.PdfString)dictonary.Get(iTextSharp.text.pdf.PdfName.NAME);
+                iTextSharp.text.pdf.PdfString signerString = (iTextSharp.text.pdf.PdfString)dictonary.Get(iTextSharp.text.pdf.PdfName.Name);
 
                 // The cast to Object calls the plain ToString of the PdfString.
                 String signerName = RemoveSlash(((System.Object)signerString).ToString());

@@ -179,7 +179,7 @@ namespace lorriRia.SigningEngine.PdfSigner
 
 
                 // byte-range 
-                List<PdfObject> byteRange = GetByteRangeAsArray(pdfDoc, signatureFieldName);
+                IList<PdfObject> byteRange = GetByteRangeAsArray(pdfDoc, signatureFieldName);
                 if (byteRange == null)
                 {
                     throw new Exception(m_errorMessage);
