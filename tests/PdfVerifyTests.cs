@@ -41,7 +41,7 @@ public class PdfVerifyTests {
     }
 
     /// <summary>A PDF whose field carries a reserved signature, and the bytes its byte range covers.</summary>
-    static byte[] ReservedSignature(string fieldName, out byte[] covered) {
+    internal static byte[] ReservedSignature(string fieldName, out byte[] covered) {
         MemoryStream ms = new MemoryStream();
         PdfStamper stamper = PdfStamper.CreateSignature(new PdfReader(Pdfs.NewPdf()), ms, '\0');
         PdfSignatureAppearance appearance = stamper.SignatureAppearance;
@@ -69,14 +69,18 @@ public class PdfVerifyTests {
         return ms.ToArray();
     }
 
+    internal static byte[] SignWithSignerKey(byte[] data) {
+        RSACryptoServiceProvider key = (RSACryptoServiceProvider)new X509Certificate2(Pdfs.Data("signer.pfx"), Pdfs.Password).PrivateKey;
+        return key.SignData(data, new SHA1CryptoServiceProvider());
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
     public void PostSignEmbedsAnExternalSignature(bool byPath) {
         byte[] covered;
         byte[] pdf = ReservedSignature("Reserved", out covered);
-        RSACryptoServiceProvider key = (RSACryptoServiceProvider)new X509Certificate2(Pdfs.Data("signer.pfx"), Pdfs.Password).PrivateKey;
-        byte[] signature = key.SignData(covered, new SHA1CryptoServiceProvider());
+        byte[] signature = SignWithSignerKey(covered);
         byte[] hash = SHA1.Create().ComputeHash(covered);
 
         PdfSignExt2 signer = new PdfSignExt2();
