@@ -689,7 +689,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 
                 PdfString cloakingMethod = (PdfString)mismoAuthDictionary.Get(new PdfName("CloakingMethod"));
                 name = string.Empty;
-                name = RemoveSlash(cloakingMethod.ToString());
+                name = RemoveSlash(Convert.ToString(cloakingMethod));
                 switch (name) {
                     case "MD5":
                         m_mismoAuthData.CloakingMethod = CloakingMethods.MD5;
@@ -704,7 +704,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 
                 PdfString cloakedKeys = (PdfString)mismoAuthDictionary.Get(new PdfName("CloakedKeys"));
                 name = string.Empty;
-                name = RemoveSlash(cloakedKeys.ToString());
+                name = RemoveSlash(Convert.ToString(cloakedKeys));
                 m_mismoAuthData.CloakedKeys = name;
                 switch (name) {
                     case "AuthPassword":
