@@ -61,10 +61,6 @@ static class Pdfs {
         return signed;
     }
 
-    public static PdfDictionary SignatureDictionary(byte[] pdf, string fieldName) {
-        return new PdfReader(pdf).AcroFields.GetSignatureDictionary(fieldName);
-    }
-
     /// <summary>All decoded streams of the PDF as Latin-1 text, and the count of images.</summary>
     public static string Streams(byte[] pdf, out int images) {
         PdfReader reader = new PdfReader(pdf);
