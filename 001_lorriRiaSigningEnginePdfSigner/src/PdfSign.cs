@@ -240,10 +240,11 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
             X509Certificate2 objSigner = new X509Certificate2(certData, password);
             string cn = objSigner.Subject;
             if (cn != null) {
-                commonName = cn.Substring(3);
+                commonName = objSigner.GetNameInfo(X509NameType.SimpleName, false);
             } else {
                 commonName = null;
             }
+            objSigner.Dispose();
         } else {
             commonName = m_signature.Name;
         }
@@ -324,7 +325,8 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
 
         signatureAppearance.CryptoDictionary = dic;
                 
-        int contentEstimated = certData.Length;
+        // Room for the PKCS#7 beyond the .pfx's own size, a time-stamp token included.
+        int contentEstimated = certData.Length + 8192;
                 
         NullValueDictionary<PdfName, int> exc = new NullValueDictionary<PdfName, int>();
         exc[PdfName.Contents] = contentEstimated * 2 + 2;
@@ -343,7 +345,7 @@ private byte[] Sign(byte[] pdfDoc, string signData, string openPassword, byte[] 
         byte[] b2 = ss.ToArray();
         ss.Close();
         byte[] encodedPKCS7 = null;
-        ModPdfPKCS7 sgn = new ModPdfPKCS7(pk, chain, null, "SHA1", false);
+        ModPdfPKCS7 sgn = new ModPdfPKCS7(pk, chain, null, "SHA256", false);
         sgn.Update(b2, 0, b2.Length);
 
         if (m_tsa.Server == string.Empty || m_tsa.Server == null || m_tsa.Server == "") {
