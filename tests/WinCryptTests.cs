@@ -67,6 +67,7 @@ public class WinCryptTests {
         Assert.True(other.ImportRemoteCertificate(cert));
         Assert.True(other.Verify(Data, byThumbprint.Sign(Data)));
         Assert.Equal(Data, byThumbprint.Unwrap(other.Wrap(Data)));
+        Assert.False(other.ImportRemoteCertificate(new System.Security.Cryptography.X509Certificates.X509Certificate(Pdfs.Data("ec.cer"))));
     }
 
     [Fact]

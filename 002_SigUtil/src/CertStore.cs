@@ -94,6 +94,7 @@ namespace SigUtil
                             ret = Win32.CertSetCertificateContextProperty(hCertCntxt, CERT_KEY_PROV_INFO_PROP_ID, 0, CryptKeyProvInfoPtr);
                             // The property call copies the structure, so the unmanaged block can
                             // be freed right after it.
+                            Marshal.DestroyStructure(CryptKeyProvInfoPtr, typeof(CRYPT_KEY_PROV_INFO));
                             Marshal.FreeHGlobal(CryptKeyProvInfoPtr);
                             // The certificate is added only if linking the key succeeded.
                             // Otherwise false is returned and the store is left untouched.

@@ -21,7 +21,7 @@ namespace SigUtil
 		private int _timeOffset	=	0;
 		private TimeSpan _tsOffset		=	new TimeSpan();
 		private DateTime _localTimeStamp= System.DateTime.MinValue;
-		private ArrayList _lines;
+		private ArrayList _lines = new ArrayList();
 		private string _sFirstName	= string.Empty;
 		private string _sLastName	= string.Empty;
 		private	string _seMail		= string.Empty;
@@ -486,6 +486,7 @@ namespace SigUtil
 					int xOffset = (int)Math.Round((stkRender.Width - (watermarkFile.Width * ratio)) / 2);
 					int yOffset = (int)Math.Round((stkRender.Height - (watermarkFile.Height * ratio)) / 2);					
 					objGraphics.DrawImage(watermarkFile, xOffset, yOffset, scaledWidth, scaledHeight);												
+					watermarkFile.Dispose();
 				}
 				
 				// Found ratio to keep the scaling proportional for both X and Y directions
@@ -562,6 +563,7 @@ namespace SigUtil
 				} //foreach
 				
 				objGraphics.Dispose();
+				objPen.Dispose();
 				
 				return stkRender;
 	        }

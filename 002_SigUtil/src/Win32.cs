@@ -15,16 +15,16 @@ namespace SigUtil
         const string dCryptDll = "advapi32.dll";
         const string ImportDll = "advapi32.dll";
 
-        [DllImport("advapi32.dll", EntryPoint = "SipShowIM", SetLastError = true)]
+        [DllImport("coredll.dll", EntryPoint = "SipShowIM", SetLastError = true)]
         public static extern int SipShowIM(int state);
 
-        [DllImport("advapi32.dll", EntryPoint = "PlaySound", SetLastError = true)]
+        [DllImport("winmm.dll", EntryPoint = "PlaySound", SetLastError = true)]
         public static extern int PlaySound(string szSound, IntPtr hModule, int flags);
 
-        [DllImport("advapi32.dll", EntryPoint = "SetForegroundWindow", SetLastError = true)]
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow", SetLastError = true)]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
 
-        [DllImport("advapi32.dll", EntryPoint = "GetCapture", SetLastError = true)]
+        [DllImport("user32.dll", EntryPoint = "GetCapture", SetLastError = true)]
         public static extern IntPtr GetCapture();
 
         [DllImport(ImportDll, EntryPoint = "CryptAcquireContext", SetLastError = true)]

@@ -28,7 +28,7 @@
 #define PP_ENUMCONTAINERS 2u
 #define CRYPT_FIRST 1u
 #define CERT_KEY_PROV_INFO_PROP_ID 2u
-#define X509_CERT 1u
+#define X509_CERT_REQUEST_TO_BE_SIGNED 4u
 #define RSA_CSP_PUBLICKEYBLOB 19u
 #define PATH_SIZE 4096
 
@@ -388,40 +388,28 @@ void *CertFindCertificateInStore(void *hCertStore, uint32_t encodingType, uint32
 
 static void put32(uint8_t *out, uint32_t value) { memcpy(out, &value, 4); }
 
-/* CERT_SIGNED_CONTENT_INFO of a signed DER structure, with 32-bit offsets in place of pointers. */
-static uint32_t decode_signed(const uint8_t *data, uint32_t size, uint8_t *out, uint32_t room) {
-    const unsigned char *p = data, *tbs, *alg, *end;
-    long len, algLen, bitsLen;
-    int tag, cls;
-    if (ASN1_get_object(&p, &len, &tag, &cls, size) & 0x80 || tag != V_ASN1_SEQUENCE) return 0;
-    end = p + len;
-    tbs = p;
-    if (ASN1_get_object(&p, &len, &tag, &cls, end - p) & 0x80) return 0;
-    p += len;
-    long tbsLen = p - tbs;
-    if (ASN1_get_object(&p, &algLen, &tag, &cls, end - p) & 0x80 || tag != V_ASN1_SEQUENCE) return 0;
-    alg = p + algLen;
-    ASN1_OBJECT *obj = d2i_ASN1_OBJECT(NULL, &p, alg - p);
-    if (!obj) return 0;
-    char oidText[128];
-    OBJ_obj2txt(oidText, sizeof oidText, obj, 1);
-    ASN1_OBJECT_free(obj);
-    const unsigned char *params = p;
-    long paramsLen = alg - p;
-    p = alg;
-    if (ASN1_get_object(&p, &bitsLen, &tag, &cls, end - p) & 0x80 || tag != V_ASN1_BIT_STRING || bitsLen < 1) return 0;
-    uint32_t oidLen = (uint32_t)strlen(oidText) + 1;
-    uint32_t total = 32 + (uint32_t)tbsLen + oidLen + (uint32_t)paramsLen + (uint32_t)(bitsLen - 1);
-    if (!out || room < total) return total;
-    uint32_t at = 32;
-    put32(out, (uint32_t)tbsLen); put32(out + 4, at);
-    memcpy(out + at, tbs, tbsLen); at += (uint32_t)tbsLen;
-    put32(out + 8, at);
-    memcpy(out + at, oidText, oidLen); at += oidLen;
-    put32(out + 12, (uint32_t)paramsLen); put32(out + 16, at);
-    memcpy(out + at, params, paramsLen); at += (uint32_t)paramsLen;
-    put32(out + 20, (uint32_t)(bitsLen - 1)); put32(out + 24, at); put32(out + 28, p[0]);
-    memcpy(out + at, p + 1, bitsLen - 1);
+/* CERT_REQUEST_INFO up to its Subject, the part that SigUtil reads; the subject's DER follows it. */
+typedef struct {
+    uint32_t dwVersion;
+    struct { uint32_t cbData; uint8_t *pbData; } Subject;
+} REQUEST_INFO;
+
+static uint32_t decode_request(const uint8_t *data, uint32_t size, uint8_t *out, uint32_t room) {
+    const unsigned char *p = data;
+    X509_REQ *req = d2i_X509_REQ(NULL, &p, size);
+    if (!req) return 0;
+    X509_NAME *name = X509_REQ_get_subject_name(req);
+    int nameLen = i2d_X509_NAME(name, NULL);
+    uint32_t total = nameLen > 0 ? (uint32_t)(sizeof(REQUEST_INFO) + nameLen) : 0;
+    if (total && out && room >= total) {
+        REQUEST_INFO *info = (REQUEST_INFO *)out;
+        unsigned char *der = out + sizeof(REQUEST_INFO);
+        info->dwVersion = (uint32_t)X509_REQ_get_version(req);
+        info->Subject.cbData = (uint32_t)nameLen;
+        info->Subject.pbData = der;
+        i2d_X509_NAME(name, &der);
+    }
+    X509_REQ_free(req);
     return total;
 }
 
@@ -450,7 +438,7 @@ int CryptDecodeObjectEx(uint32_t encodingType, uint32_t structType, const uint8_
     uint32_t needed;
     (void)encodingType; (void)flags; (void)decodePara;
     if (!data || !outSize) return 0;
-    if (structType == X509_CERT) needed = decode_signed(data, size, out, *outSize);
+    if (structType == X509_CERT_REQUEST_TO_BE_SIGNED) needed = decode_request(data, size, out, *outSize);
     else if (structType == RSA_CSP_PUBLICKEYBLOB) needed = decode_public_key(data, size, out, *outSize);
     else return 0;
     if (needed == 0) return 0;
